@@ -35,11 +35,17 @@ namespace Windows.Media.Ocr
             return culture.Name == "" ? null : TryCreateFromLanguage(new Language(culture.Name));
         }
 
+        // The installed languages don't change while the program runs, and CreateEngine may ask
+        // about several tags, so Tesseract lists them once. The first line names the tessdata
+        // folder; each line after it is one language code.
+        private static readonly Lazy<string[]> installedCodes = new(() =>
+            RunTesseract(null, "--list-langs").GetAwaiter().GetResult()
+                .Split('\n').Skip(1).Select(line => line.Trim()).ToArray()
+        );
+
         public static bool IsLanguageSupported(Language language)
         {
-            string output = RunTesseract(null, "--list-langs").GetAwaiter().GetResult();
-            // The first line names the tessdata folder; each line after it is one language code.
-            return output.Split('\n').Skip(1).Any(line => line.Trim() == TesseractCode(language));
+            return installedCodes.Value.Contains(TesseractCode(language));
         }
 
         public static OcrEngine? TryCreateFromLanguage(Language language)
