@@ -186,7 +186,7 @@ internal class Program
             Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
             WriteIndented = false,
         };
-        Console.OutputEncoding = System.Text.Encoding.UTF8;
+        Console.OutputEncoding = Encoding.UTF8;
         // Every path emits exactly one line of JSON, so a caller can parse the whole stdout as a
         // single object.
         Console.WriteLine(JsonSerializer.Serialize(payload, options));
